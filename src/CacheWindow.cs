@@ -68,7 +68,7 @@ internal sealed class CacheWindow
     private bool HasDraft => State is not null && draft.Any(p => p.Value != State.Resources[p.Key].Percent);
     internal bool IsOpen => panel;
 
-    internal void Open(CacheInteractable cache)
+    internal void Open(CacheInteractable cache = null)
     {
         Close();
         if (!GUIManager.CustomGUIFront)
