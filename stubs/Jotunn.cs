@@ -29,10 +29,10 @@ namespace Jotunn.Configs
 {
     public sealed class PieceConfig
     {
-        internal readonly List<(string Item, int Amount, bool Recover)> Requirements = new List<(string, int, bool)>();
+        internal readonly List<(string Item, int Amount)> Requirements = new List<(string, int)>();
         public string Name, Description, PieceTable, Category, CraftingStation;
         public Sprite Icon;
-        public void AddRequirement(string item, int amount, bool recover) => Requirements.Add((item, amount, recover));
+        public void AddRequirement(string item, int amount, bool recover) => Requirements.Add((item, amount));
     }
 
     public sealed class ConfigurationManagerAttributes { public bool? IsAdminOnly; }
@@ -113,7 +113,7 @@ namespace Jotunn.Managers
             Piece piece = customPiece.PiecePrefab.GetComponent<Piece>();
             if (table == null || !piece) return false;
             piece.m_resources = customPiece.Config.Requirements.Select(r => new Piece.Requirement
-                { m_resItem = ObjectDB.instance.GetItemPrefab(r.Item).GetComponent<ItemDrop>(), m_amount = r.Amount, m_recover = r.Recover }).ToArray();
+                { m_resItem = ObjectDB.instance.GetItemPrefab(r.Item).GetComponent<ItemDrop>(), m_amount = r.Amount }).ToArray();
             if (customPiece.Config.Icon) piece.m_icon = customPiece.Config.Icon;
             table.m_pieces.Add(customPiece.PiecePrefab);
             PrefabManager.Instance.AddPrefab(new CustomPrefab(customPiece.PiecePrefab, true));

@@ -55,7 +55,6 @@ namespace UnityEngine
         bool active = true;
         public int layer;
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
 
         public GameObject(string name, params Type[] components)
         {
@@ -195,20 +194,15 @@ namespace UnityEngine
     {
         public enum Axis { Horizontal, Vertical }
         public Vector2 anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f), anchoredPosition, sizeDelta, offsetMin, offsetMax;
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+        public Rect rect => new Rect { width = sizeDelta.x, height = sizeDelta.y };
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             if (axis == Axis.Horizontal) sizeDelta.x = size; else sizeDelta.y = size;
         }
     }
 
-    public struct Rect
-    {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    }
-
-    public class RectOffset { public int left, right, top, bottom; }
+    public struct Rect { public float width, height; }
+    public class RectOffset { public int left, top, bottom; }
 
     public sealed class Mesh : Object
     {
@@ -285,7 +279,7 @@ namespace UnityEngine
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { MiddleLeft, MiddleCenter, MiddleRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
 
     /// <summary>The engine's side of components: Awake on arrival, the per-frame Update and LateUpdate, OnDestroy.</summary>

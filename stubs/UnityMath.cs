@@ -35,11 +35,8 @@ namespace UnityEngine
         public override string ToString() => "(" + x.ToString("0.##") + ", " + y.ToString("0.##") + ", " + z.ToString("0.##") + ")";
     }
 
-    public struct Quaternion
-    {
-        public float x, y, z, w;
-        public static Quaternion identity => new Quaternion { w = 1 };
-    }
+    /// <summary>Nothing here turns, so only the identity rotation exists.</summary>
+    public struct Quaternion { public static Quaternion identity => default; }
 
     public struct Color
     {

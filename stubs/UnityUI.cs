@@ -68,7 +68,7 @@ namespace UnityEngine.UI
 
     public sealed class InputField : Selectable
     {
-        public enum ContentType { Standard, IntegerNumber, DecimalNumber }
+        public enum ContentType { Standard, IntegerNumber }
         public sealed class OnChangeEvent : Events.UnityEvent<string> { }
         string value = "";
         public OnChangeEvent onValueChanged = new OnChangeEvent();

@@ -51,7 +51,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public static class ZDOVars { public static readonly int s_playerID = "playerID".GetStableHashCode(); }
@@ -89,7 +88,6 @@ public sealed class ZDO
     public void SetPrefab(int hash) => prefab = hash;
     public Vector3 GetPosition() => position;
     public void SetPosition(Vector3 value) => position = value;
-    public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
     public void SetType(ObjectType value) => type = value;
 }

@@ -167,7 +167,7 @@ public sealed class PieceTable { public List<GameObject> m_pieces = new List<Gam
 
 public sealed class Piece : MonoBehaviour
 {
-    public sealed class Requirement { public ItemDrop m_resItem; public int m_amount; public bool m_recover; }
+    public sealed class Requirement { public ItemDrop m_resItem; public int m_amount; }
     public string m_name = "", m_description = "";
     public bool m_noClipping, m_canBeRemoved = true;
     public Sprite m_icon;
