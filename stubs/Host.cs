@@ -121,7 +121,7 @@ namespace StandIn
             for (int frame = (int)Math.Round(seconds / FrameSeconds); frame > 0; frame--) Frame();
         }
 
-        T Act<T>(T result) { Wait(ActionSeconds); return result; }
+        bool Act(bool result = true) { Wait(ActionSeconds); return result; }
 
         /// <summary>Builds a piece from the Hammer's list: the local player through the game's placement, or a joined player's client.</summary>
         public bool Build(string pieceName, string playerName = null)
@@ -134,7 +134,7 @@ namespace StandIn
             if (peer == null) { Print("[host] No player named " + playerName + " has joined."); return false; }
             ZDO character = ZDOMan.instance.GetZDO(peer.m_characterID);
             ZNetView.Place(prefab, character.GetPosition() + Vector3.forward * 2, character.GetLong(ZDOVars.s_playerID));
-            return Act(true);
+            return Act();
         }
 
         ZNetView Nearest(float range) => ZNetView.Instances.Where(v => v && v.GetComponent<Piece>() && Vector3.Distance(v.transform.position, Player.transform.position) <= range)
@@ -161,14 +161,14 @@ namespace StandIn
         {
             Player.transform.position = new Vector3(x, 0, z);
             Player.character.SetPosition(Player.transform.position);
-            Act(0);
+            Act();
         }
 
         /// <summary>Holds the key down for one frame.</summary>
         public void Press(KeyCode key)
         {
             Input.Pressed.Add(key);
-            Act(0);
+            Act();
         }
 
         /// <summary>The open screens' buttons, input fields and wheel entries, numbered as Screen prints them.</summary>
@@ -216,7 +216,7 @@ namespace StandIn
             if (control is Button button && button.interactable) button.onClick.Invoke();
             else if (control is RadialMenuElement element) Hud.instance.radial.Choose(Hud.instance.radial.Elements.IndexOf(element));
             else { Print("[host] Nothing to click at " + number + "."); return false; }
-            return Act(true);
+            return Act();
         }
 
         /// <summary>Types into a field as a player does: up to its character limit.</summary>
@@ -224,19 +224,19 @@ namespace StandIn
         {
             if (!(Controls().ElementAtOrDefault(number - 1) is InputField field)) { Print("[host] No field at " + number + "."); return false; }
             field.text = field.characterLimit > 0 && text.Length > field.characterLimit ? text.Substring(0, field.characterLimit) : text;
-            return Act(true);
+            return Act();
         }
 
         public void OpenSettings()
         {
             Valheim.SettingsGui.KeyboardMouseSettings.Open(GUIManager.CustomGUIFront.transform);
-            Act(0);
+            Act();
         }
 
         public void OpenRadial()
         {
             Hud.instance.OpenRadial();
-            Act(0);
+            Act();
         }
 
         /// <summary>Types a line into the game console.</summary>
@@ -244,7 +244,7 @@ namespace StandIn
         {
             Console.instance.m_chatWindow.gameObject.SetActive(true);
             Console.instance.TryRunCommand(line);
-            Act(0);
+            Act();
         }
 
         public bool Give(string item, int count)
@@ -263,7 +263,7 @@ namespace StandIn
             int index = ZNet.instance.peers.Count + 1;
             ZDO character = Character(new Vector3(20 * index, 0, 0), 1001 + index);
             ZNet.instance.peers.Add(new ZNetPeer { m_uid = ZNet.uid + index, m_characterID = character.m_uid, m_playerName = name });
-            Act(0);
+            Act();
         }
 
         public string Drops() => string.Join("\n", Resources.FindObjectsOfTypeAll<ItemDrop>().Where(d => d.gameObject.activeInHierarchy)
