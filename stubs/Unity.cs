@@ -125,7 +125,6 @@ namespace UnityEngine
             active = value;
             if (!wasActive && activeInHierarchy) foreach (Component c in GetComponentsInChildren<Component>()) Engine.Attach(c);
         }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
     }
 
