@@ -14,8 +14,8 @@ internal static class CacheModel
     {
         var polePrefab = Jotunn.Managers.PrefabManager.Instance.GetPrefab("wood_pole");
         if (!polePrefab) throw new System.InvalidOperationException("Valheim wood pole prefab is unavailable.");
-        var wood = polePrefab.GetComponent<WearNTear>();
-        var poleModel = wood && wood.m_new ? wood.m_new : polePrefab;
+        var wear = polePrefab.GetComponent<WearNTear>();
+        var poleModel = wear && wear.m_new ? wear.m_new : polePrefab;
         var material = System.Linq.Enumerable.SelectMany(poleModel.GetComponentsInChildren<UnityEngine.MeshRenderer>(true),
             renderer => renderer.sharedMaterials).FirstOrDefault(candidate => candidate);
         if (!material) throw new System.InvalidOperationException("Valheim wood material is unavailable.");
@@ -29,11 +29,11 @@ internal static class CacheModel
         if (!mesh) mesh = ReadMesh(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("ProvisioningCache.Model")!);
 
         // Only solid box colliders define the footprint used to size the replacement model.
-        var behaviourBounds = cache.GetComponentsInChildren<UnityEngine.BoxCollider>(true)
+        var footprint = cache.GetComponentsInChildren<UnityEngine.BoxCollider>(true)
             .Where(c => !c.isTrigger).ToArray();
         var bounds = new UnityEngine.Bounds();
-        var hasBehaviourBounds = false;
-        foreach (var collider in behaviourBounds)
+        var hasBounds = false;
+        foreach (var collider in footprint)
         {
             var localToModel = cache.transform.worldToLocalMatrix * collider.transform.localToWorldMatrix;
             // Each bit of the corner index picks the minimum or maximum side on one axis, covering
@@ -43,17 +43,17 @@ internal static class CacheModel
                 var localCorner = collider.center + UnityEngine.Vector3.Scale(collider.size * 0.5f,
                     new((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
                 var modelCorner = localToModel.MultiplyPoint3x4(localCorner);
-                if (!hasBehaviourBounds)
+                if (!hasBounds)
                 {
                     bounds = new(modelCorner, UnityEngine.Vector3.zero);
-                    hasBehaviourBounds = true;
+                    hasBounds = true;
                 }
                 else bounds.Encapsulate(modelCorner);
             }
         }
         // The model is scaled to the larger horizontal extent; for example a 2 by 1.5 footprint
         // scales it by 2.
-        var scale = hasBehaviourBounds ? UnityEngine.Mathf.Max(bounds.size.x, bounds.size.z) : 1f;
+        var scale = hasBounds ? UnityEngine.Mathf.Max(bounds.size.x, bounds.size.z) : 1f;
         // Falls back to unit scale when there are no colliders or they have no width.
         if (scale <= 0) scale = 1;
 

@@ -132,9 +132,9 @@ namespace ProvisioningCache {
             row.SetSiblingIndex(bindings.Last().m_keyTransform.GetSiblingIndex() + 1);
             // Keeps the previous bottom buttons so the postfix can hook up gamepad navigation
             // after the screen finishes setup.
-            var spatial = row.gameObject.AddComponent<CacheBindingRow>();
-            spatial.PreviousLeft = ___m_bottomLeftKeyButton;
-            spatial.PreviousRight = ___m_bottomRightKeyButton;
+            var bindingRow = row.gameObject.AddComponent<CacheBindingRow>();
+            bindingRow.PreviousLeft = ___m_bottomLeftKeyButton;
+            bindingRow.PreviousRight = ___m_bottomRightKeyButton;
             bindings.Add(new KeySetting { m_keyName = ActionName, m_keyTransform = row, m_blockedButtons = Array.Empty<KeyCode>() });
             (row.GetComponent<LayoutElement>() ?? row.gameObject.AddComponent<LayoutElement>()).ignoreLayout = true;
             // Fixing the row count keeps the grid from spilling into the column freed by the
@@ -161,23 +161,23 @@ namespace ProvisioningCache {
         [HarmonyPatch(typeof(KeyboardMouseSettings), nameof(KeyboardMouseSettings.SetupKeys)), HarmonyPostfix, HarmonyAfter("lormelor.birdup", "lormelor.hearthbird", "lormelor.hearthsort", "ModdedWolf.ShieldSledding", "ShieldSurfer")]
         static void Navigation(List<KeySetting> ___m_keys) {
             KeySetting binding = ___m_keys?.FirstOrDefault(k => k.m_keyName == ActionName);
-            CacheBindingRow spatial = binding == null ? null : binding.m_keyTransform.GetComponent<CacheBindingRow>();
-            if (!spatial) return;
+            CacheBindingRow bindingRow = binding == null ? null : binding.m_keyTransform.GetComponent<CacheBindingRow>();
+            if (!bindingRow) return;
             Button button = binding.m_keyTransform.GetComponentInChildren<Button>(true);
             Navigation navigation = button.navigation;
             // Up leads to the old bottom-left row and right to the old bottom-right; nothing is
             // below or to the left.
             navigation.mode = UnityEngine.UI.Navigation.Mode.Explicit;
-            navigation.selectOnUp = spatial.PreviousLeft;
-            navigation.selectOnRight = spatial.PreviousRight;
+            navigation.selectOnUp = bindingRow.PreviousLeft;
+            navigation.selectOnRight = bindingRow.PreviousRight;
             navigation.selectOnDown = null;
             navigation.selectOnLeft = null;
             button.navigation = navigation;
             // Moving down from the old bottom-left row now reaches the new row.
-            if (spatial.PreviousLeft) {
-                navigation = spatial.PreviousLeft.navigation;
+            if (bindingRow.PreviousLeft) {
+                navigation = bindingRow.PreviousLeft.navigation;
                 navigation.selectOnDown = button;
-                spatial.PreviousLeft.navigation = navigation;
+                bindingRow.PreviousLeft.navigation = navigation;
             }
         }
     }

@@ -419,11 +419,11 @@ internal sealed class CacheWindow
             PurchaseRow(content.transform, nextTier, 246, prominent: true);
         }
 
-        var listY = nextTier is not null ? 302 : 394;
+        var listHeight = nextTier is not null ? 302 : 394;
         // Only licences get tier headings, one per distinct tier, and CreateList needs that count
         // to size the scroll content.
         var tierHeadings = licenses ? offers.Select(o => o.Tier).Distinct().Count() : 0;
-        var list = CreateList(nextTier is not null ? 338 : 246, listY, offers.Count, PurchaseRowStep, tierHeadings);
+        var list = CreateList(nextTier is not null ? 338 : 246, listHeight, offers.Count, PurchaseRowStep, tierHeadings);
         var listOffset = 0f;
         var currentTier = -1;
         foreach (var offer in offers)
@@ -612,11 +612,9 @@ internal sealed class CacheWindow
                     TintButton(entry.Item1, affordable);
                 }
 
-                // The loop's local status shadows the status-bar field; this one is the row's
-                // state line.
-                var status = liveRows[offer.Id];
-                status.text = reason.Length == 0 ? "Ready to purchase" : reason;
-                status.color = reason.Length == 0 ? Green : Gold;
+                var stateLine = liveRows[offer.Id];
+                stateLine.text = reason.Length == 0 ? "Ready to purchase" : reason;
+                stateLine.color = reason.Length == 0 ? Green : Gold;
                 var sample = Catalog.Find(offer.Sample);
                 liveRows[offer.Id + "_detail"].text = sample is not null
                     ? (60 * State.Speed / sample.Work).ToString("0.##") + "/hr at 100%" + (Session.FreeUpgrades ? " · Free upgrade mode" : " · Samples " + Session.Count(offer.Sample) + "/" + offer.SampleCount)

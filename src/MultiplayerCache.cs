@@ -475,7 +475,7 @@ namespace ProvisioningCache
                 // refused, even though its account lookup succeeded.
                 if (!owners.TryGetValue(owner, out ZDO ownerCache) || ownerCache.m_uid != c.Cache)
                     error = "Only one cache per player is allowed.";
-                bool ok = error.Length == 0, changed = false;
+                bool ok = error.Length == 0, paid = false;
                 accounts.Advance(account, state);
                 if (ok && c.Action == "collect")
                 {
@@ -521,13 +521,13 @@ namespace ProvisioningCache
                         Upgrades.Apply(state, offer);
                         // Only a charged purchase reports paid. Free-mode purchases report unpaid,
                         // so the client refunds what it paid in advance.
-                        changed = c.Action == "purchase" && !FreeFor(player, isAdmin);
+                        paid = c.Action == "purchase" && !FreeFor(player, isAdmin);
                         error = offer.Name + " purchased.";
                     }
                 }
                 if (ok && (player == owner || c.Access == CacheAccess.AdminRemote)) account.Set("pc.mp.used", 1);
                 accounts.Save(account, state);
-                Record(account, player, c, error, changed); Respond(sender, c, account, error, changed);
+                Record(account, player, c, error, paid); Respond(sender, c, account, error, paid);
             }
             catch (Exception e) { Plugin.Instance.ReportError("Cache server request failed: " + e); }
         }
@@ -641,8 +641,8 @@ namespace ProvisioningCache
         }
         private static void QueueRefund(Command c)
         {
-            Dictionary<string, string> state = Player.m_localPlayer.m_customData;
-            long last = state.TryGetValue(RefundKey + ".last", out string seen) &&
+            Dictionary<string, string> customData = Player.m_localPlayer.m_customData;
+            long last = customData.TryGetValue(RefundKey + ".last", out string seen) &&
                 long.TryParse(seen, out long parsed) ? parsed : 0L;
             // Refunds are keyed by nonce, so a replayed reply for the same purchase credits the
             // cost only once.
@@ -653,7 +653,7 @@ namespace ProvisioningCache
                 StorageRank = c.Storage, AllocationRank = c.Allocation })
                 .Find(o => o.Id == c.Argument)
                 ?? throw new InvalidDataException("Cannot reconstruct upgrade refund.");
-            Dictionary<string, int> credits = state.TryGetValue(RefundKey, out string saved)
+            Dictionary<string, int> credits = customData.TryGetValue(RefundKey, out string saved)
                 ? ReadCounts(new ZPackage(Convert.FromBase64String(saved)), true)
                 : new Dictionary<string, int>();
             // The checked addition throws instead of wrapping when credits pile up. Nothing is
@@ -663,7 +663,7 @@ namespace ProvisioningCache
             if (offer.SampleCount > 0)
                 credits[offer.Sample] = checked((credits.TryGetValue(offer.Sample, out int n) ? n : 0) + offer.SampleCount);
             StoreRefunds(credits);
-            state[RefundKey + ".last"] = c.Nonce.ToString();
+            customData[RefundKey + ".last"] = c.Nonce.ToString();
         }
         private static void StoreRefunds(Dictionary<string, int> credits)
         {
@@ -672,8 +672,8 @@ namespace ProvisioningCache
         }
         private static void FlushRefunds()
         {
-            Dictionary<string, string> state = Player.m_localPlayer.m_customData;
-            if (!state.TryGetValue(RefundKey, out string saved)) return;
+            Dictionary<string, string> customData = Player.m_localPlayer.m_customData;
+            if (!customData.TryGetValue(RefundKey, out string saved)) return;
             try
             {
                 Dictionary<string, int> credits = ReadCounts(new ZPackage(Convert.FromBase64String(saved)), true);
@@ -692,7 +692,7 @@ namespace ProvisioningCache
                         if (!credits.ContainsKey(id)) break;
                     }
                 }
-                if (credits.Count == 0) state.Remove(RefundKey);
+                if (credits.Count == 0) customData.Remove(RefundKey);
                 CacheInventory.ShowPickups(received);
             }
             catch (Exception e) { Plugin.Instance.ReportError("Inventory refund preserved: " + e.Message); }
