@@ -44,13 +44,13 @@ internal sealed class CacheAccounts(ZDOMan world)
     internal ZDO GetOrCreate(long owner, ZDO piece)
     {
         if (records.TryGetValue(owner, out var account)) return account;
-        var encoded = piece.GetString("pc.mp.state", "");
+        var encoded = piece.GetString(MultiplayerCache.StateKey, "");
         // A piece with no stored state starts fresh from the current time; otherwise its existing
         // progress is migrated into the account.
         var state = encoded.Length == 0 ? new CacheState { LastWorldSeconds = ZNet.instance.GetTimeSeconds() } : StateCodec.Decode(encoded);
         var ledger = CollectionLedger.Decode(piece.GetString(LedgerKey, ""), state);
-        account = world.CreateNewZDO(UnityEngine.Vector3.zero, "pc_cache_account".GetStableHashCode());
-        account.SetPrefab("pc_cache_account".GetStableHashCode());
+        account = world.CreateNewZDO(UnityEngine.Vector3.zero, Plugin.AccountPrefabName.GetStableHashCode());
+        account.SetPrefab(Plugin.AccountPrefabName.GetStableHashCode());
         account.Persistent = true;
         account.SetType(ZDO.ObjectType.Solid);
         account.SetOwner(ZNet.GetUID());
@@ -69,7 +69,7 @@ internal sealed class CacheAccounts(ZDOMan world)
     /// </summary>
     internal void Attach(ZDO account, ZDO piece)
     {
-        var state = StateCodec.Decode(account.GetString("pc.mp.state", ""));
+        var state = StateCodec.Decode(account.GetString(MultiplayerCache.StateKey, ""));
         CacheOwner.Remember(account, piece);
         CacheBinding.Attach(state, piece.m_uid.UserID, piece.m_uid.ID, ZNet.instance.GetTimeSeconds());
         RememberPiece(account, piece.m_uid);
@@ -78,7 +78,7 @@ internal sealed class CacheAccounts(ZDOMan world)
 
     internal void Pause(ZDO account)
     {
-        var state = StateCodec.Decode(account.GetString("pc.mp.state", ""));
+        var state = StateCodec.Decode(account.GetString(MultiplayerCache.StateKey, ""));
         CacheBinding.Pause(state, ZNet.instance.GetTimeSeconds());
         Save(account, state);
     }
@@ -100,7 +100,7 @@ internal sealed class CacheAccounts(ZDOMan world)
     internal ZDO? FindForPiece(ZDOID id)
     {
         var piece = world.GetZDO(id);
-        if (piece?.GetPrefab() == "pc_provisioning_cache".GetStableHashCode() &&
+        if (piece?.GetPrefab() == Plugin.PrefabName.GetStableHashCode() &&
             records.TryGetValue(piece.GetLong("creator"), out var record) &&
             piece.GetZDOID(LinkKey) == record.m_uid && record.GetInt(PieceKey(id)) == 1) return record;
         return records.Values.FirstOrDefault(record => record.GetInt(PieceKey(id)) == 1);
@@ -114,7 +114,7 @@ internal sealed class CacheAccounts(ZDOMan world)
         var encoded = StateCodec.Encode(state);
         var revision = account.GetLong(RevisionKey, 0) + 1;
         account.SetOwner(ZNet.GetUID());
-        account.Set("pc.mp.state", encoded);
+        account.Set(MultiplayerCache.StateKey, encoded);
         if (ledger is not null) account.Set(LedgerKey, ledger.Encode());
         account.Set(RevisionKey, revision);
         // Mirroring to the piece happens only when the bound piece exists and belongs to this
@@ -122,7 +122,7 @@ internal sealed class CacheAccounts(ZDOMan world)
         if (BoundPiece(account, state) is not { } piece) return;
         piece.SetOwner(ZNet.GetUID());
         piece.Set(LinkKey, account.m_uid);
-        piece.Set("pc.mp.state", encoded);
+        piece.Set(MultiplayerCache.StateKey, encoded);
         piece.Set(RevisionKey, revision);
         piece.Set("pc.mp.used", account.GetInt("pc.mp.used"));
     }
@@ -136,7 +136,7 @@ internal sealed class CacheAccounts(ZDOMan world)
         if (state.BoundUser == 0 || state.BoundId == 0) return null;
         var id = new ZDOID(state.BoundUser, state.BoundId);
         var piece = world.GetZDO(id);
-        return piece?.GetPrefab() == "pc_provisioning_cache".GetStableHashCode() && piece.GetLong("creator") == account.GetLong(OwnerKey, 0) ? piece : null;
+        return piece?.GetPrefab() == Plugin.PrefabName.GetStableHashCode() && piece.GetLong("creator") == account.GetLong(OwnerKey, 0) ? piece : null;
     }
 
     private static string PieceKey(ZDOID id) => "pc.account.piece." + id.UserID + "." + id.ID;

@@ -13,8 +13,7 @@ internal static class CachePlacement
     {
         if (__instance != Player.m_localPlayer || !piece || !piece.GetComponent<CacheInteractable>()
             || !MultiplayerCache.HasPlacedCache(__instance.GetPlayerID())) return true;
-        __instance.Message(MessageHud.MessageType.Center,
-            "You already have a Provisioning Cache. Remove it before building another.");
+        __instance.Message(MessageHud.MessageType.Center, MultiplayerCache.DuplicateMessage);
         __result = false;
         // Returning false skips the game's placement and reports failure.
         return false;

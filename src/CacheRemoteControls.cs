@@ -20,7 +20,7 @@ namespace ProvisioningCache {
         internal const string ActionName = "PC_CacheAccess";
         sealed class CacheCaption : IRadialConfig {
             public string LocalizedName => "Cache Access";
-            public Sprite Sprite => JotPrefabManager.Instance.GetPrefab("pc_provisioning_cache")?.GetComponent<Piece>()?.m_icon;
+            public Sprite Sprite => JotPrefabManager.Instance.GetPrefab(Plugin.PrefabName)?.GetComponent<Piece>()?.m_icon;
             public void InitRadialConfig(RadialBase radial) {}
         }
         /// <summary>

@@ -332,7 +332,7 @@ internal sealed class CacheWindow
         foreach (var resource in visible)
         {
             var y = rowIndex++ * ProductionRowStep;
-            Surface(list, resource.Name + " row", 0, y, 822, 70, Inset);
+            Surface(list, resource.Name + " row", 0, y, CacheScrollList.RowWidth, 70, Inset);
             activityMarks[resource.Id] = Surface(list, "Activity", 0, y + 8, 3, 54, Gold);
             ItemIcon(list, resource.Id, 14, y + 14, 42);
             Label(list, resource.Name, 72, y + 5, 345, 25, 20, Ink, true);
@@ -460,12 +460,12 @@ internal sealed class CacheWindow
         }
         else
         {
-            Surface(parent, offer.Name + " row", left, y, 822, 80, Inset);
+            Surface(parent, offer.Name + " row", left, y, CacheScrollList.RowWidth, 80, Inset);
         }
 
         // The tier row uses the cache piece's own icon, falling back to the registered prefab in
         // remote sessions; other rows use an item icon.
-        var piece = prominent ? target ? target.GetComponent<Piece>() : PrefabManager.Instance.GetPrefab("pc_provisioning_cache")?.GetComponent<Piece>() : null;
+        var piece = prominent ? target ? target.GetComponent<Piece>() : PrefabManager.Instance.GetPrefab(Plugin.PrefabName)?.GetComponent<Piece>() : null;
         if (piece && piece.m_icon)
         {
             var icon = Surface(parent, "Cache tier icon", left + 14, y + 19, 42, 42, Color.white);

@@ -163,7 +163,7 @@ namespace ProvisioningCache
             {
                 bool unlocked = account != null && StateCodec.Decode(account.GetString(StateKey)).RemoteAccessUnlocked;
                 ZPackage p = new ZPackage();
-                p.Write(worldId); p.Write(playerId); p.Write(account?.GetLong("pc.mp.revision") ?? 0L);
+                p.Write(worldId); p.Write(playerId); p.Write(account?.GetLong(CacheAccounts.RevisionKey) ?? 0L);
                 p.Write(unlocked); p.Write(FreeFor(playerId, isAdmin)); p.Write(FreeRevision(playerId));
                 registered.InvokeRoutedRPC(sender, AccessReplyRpc, p);
             }
@@ -239,12 +239,12 @@ namespace ProvisioningCache
                     // The scan lists are cleared only at the start of a pass. Iterative scans
                     // continue across frames through the scan cursor.
                     if (scan == 0) caches.Clear();
-                    scannedCaches = world.GetAllZDOsWithPrefabIterative("pc_provisioning_cache", caches, ref scan);
+                    scannedCaches = world.GetAllZDOsWithPrefabIterative(Plugin.PrefabName, caches, ref scan);
                 }
                 if (!scannedAccounts)
                 {
                     if (accountScan == 0) accountRecords.Clear();
-                    scannedAccounts = world.GetAllZDOsWithPrefabIterative("pc_cache_account", accountRecords, ref accountScan);
+                    scannedAccounts = world.GetAllZDOsWithPrefabIterative(Plugin.AccountPrefabName, accountRecords, ref accountScan);
                 }
                 // Reconcile runs only after both scans finish, and ready stays false until the
                 // first full pass, so server handlers refuse requests until the owner map exists.
@@ -321,7 +321,7 @@ namespace ProvisioningCache
             // Accounts whose owner has no placed cache are paused, not deleted, so progress is
             // kept until a cache is placed again.
             foreach (ZDO a in accounts.Records.Where(
-                a => !owners.ContainsKey(a.GetLong("pc.account.owner"))))
+                a => !owners.ContainsKey(a.GetLong(CacheAccounts.OwnerKey))))
             {
                 try { accounts.Pause(a); }
                 catch (Exception e) { Plugin.Instance.ReportError("Unplaced cache account preserved: " + e.Message); }
@@ -331,14 +331,14 @@ namespace ProvisioningCache
         {
             if (z.GetBool("pc.mp.duplicate"))
             {
-                error = "You already have a Provisioning Cache. Remove it before building another. "
-                    + "Building materials are being returned beside it.";
+                error = DuplicateMessage
+                    + " Building materials are being returned beside it.";
                 return false;
             }
             ResetRemote();
-            Selected = z.m_uid; snapshotRevision = z.GetLong("pc.mp.revision");
+            Selected = z.m_uid; snapshotRevision = z.GetLong(CacheAccounts.RevisionKey);
             string data = z.GetString(StateKey);
-            if (data.Length == 0 || z.GetZDOID("pc.mp.account") == ZDOID.None)
+            if (data.Length == 0 || z.GetZDOID(CacheAccounts.LinkKey) == ZDOID.None)
             {
                 error = "Server is registering this cache. Try again shortly.";
                 return false;
@@ -370,7 +370,7 @@ namespace ProvisioningCache
             ZDO z = world.GetZDO(Selected);
             if (z == null) { Snapshot = null; return; }
             string data = z.GetString(StateKey);
-            long revision = z.GetLong("pc.mp.revision");
+            long revision = z.GetLong(CacheAccounts.RevisionKey);
             // Older revisions are ignored, so a late world sync cannot replace a newer snapshot
             // received in a reply.
             if (revision < snapshotRevision || data.Length == 0) return;
@@ -417,7 +417,7 @@ namespace ProvisioningCache
                     return;
                 }
                 CacheState state = StateCodec.Decode(account.GetString(StateKey));
-                CollectionLedger ledger = CollectionLedger.Decode(account.GetString("pc.mp.collections"), state);
+                CollectionLedger ledger = CollectionLedger.Decode(account.GetString(CacheAccounts.LedgerKey), state);
                 CollectionReservation receipt = ledger.Find(player);
                 // Acknowledgements are handled before the replay and staleness checks, because
                 // they deliberately carry the same nonce as the collect request they confirm.
@@ -452,13 +452,13 @@ namespace ProvisioningCache
                     Respond(sender, c, account, c.Nonce == last ? account.GetString(receiptField + ".result") : "Stale request rejected.", c.Nonce == last && account.GetInt(receiptField + ".paid") == 1);
                     return;
                 }
-                if (piece == null || piece.GetPrefab() != "pc_provisioning_cache".GetStableHashCode())
+                if (piece == null || piece.GetPrefab() != Plugin.PrefabName.GetStableHashCode())
                 {
                     Record(account, player, c,
                         "Cache was removed; progress is preserved. Pending payments will be returned.");
                     Respond(sender, c, account, "Cache was removed; progress is preserved. Pending payments will be returned."); return;
                 }
-                long owner = account.GetLong("pc.account.owner");
+                long owner = account.GetLong(CacheAccounts.OwnerKey);
                 // A free purchase goes through the same authorization as a paid one, and is then
                 // additionally refused unless this admin currently has free mode turned on.
                 string action = c.Action == "purchase_free" ? "purchase" : c.Action;
@@ -549,7 +549,7 @@ namespace ProvisioningCache
         {
             ZPackage p = new ZPackage();
             p.Write(c.Nonce); p.Write(c.Cache); p.Write(z?.GetString(StateKey) ?? "");
-            p.Write(message); p.Write(paid); p.Write(z?.GetLong("pc.mp.revision") ?? 0L);
+            p.Write(message); p.Write(paid); p.Write(z?.GetLong(CacheAccounts.RevisionKey) ?? 0L);
             p.Write(grant != null); WriteCounts(p, grant);
             registered.InvokeRoutedRPC(sender, ReplyRpc, p);
         }
@@ -728,7 +728,7 @@ namespace ProvisioningCache
             // This runs the full iterative scan in one blocking loop, so the result covers every
             // loaded cache.
             List<ZDO> all = new List<ZDO>(); int start = 0;
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("pc_provisioning_cache", all, ref start)) { }
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Plugin.PrefabName, all, ref start)) { }
             return all.Any(z => z.GetLong("creator") == owner);
         }
 
@@ -859,9 +859,7 @@ namespace ProvisioningCache
             }
             if (action != "reset" && action != "max" && action != "fill")
             {
-                result.Message = "Admin cache testing: cache_debug reset|max|fill [player name or character ID]; "
-                    + "cache_debug free toggles free purchases for you. "
-                    + "Targets default to your own cache. Reset deletes progress and stock.";
+                result.Message = CacheDebugCommand.Usage;
                 return result;
             }
             long owner = actor;
@@ -869,13 +867,13 @@ namespace ProvisioningCache
             if (target.Length > 0)
             {
                 string error = CacheTarget.Resolve(target,
-                    accounts.Records.ToDictionary(a => a.GetLong("pc.account.owner"), CacheOwner.Name), out owner);
+                    accounts.Records.ToDictionary(a => a.GetLong(CacheAccounts.OwnerKey), CacheOwner.Name), out owner);
                 if (error.Length > 0) { result.Message = error; return result; }
             }
             ZDO account = accounts.Find(owner);
             if (account == null) { result.Message = "No cache account found for that character."; return result; }
             CacheState state = StateCodec.Decode(account.GetString(StateKey));
-            var ledger = CollectionLedger.Decode(account.GetString("pc.mp.collections"), state);
+            var ledger = CollectionLedger.Decode(account.GetString(CacheAccounts.LedgerKey), state);
             // A reset is refused while collections are pending, because deliveries in progress
             // still depend on that ledger.
             if (action == "reset" && ledger.HasPending) { result.Message = "Finish pending collections before resetting this cache."; return result; }
@@ -888,7 +886,7 @@ namespace ProvisioningCache
                 result.Message = "Filled " + CacheOwner.Name(account)
                     + "'s cache using its current production allocation."; }
             accounts.Save(account, state, ledger);
-            result.Owner = owner; result.Data = account.GetString(StateKey); result.Revision = account.GetLong("pc.mp.revision");
+            result.Owner = owner; result.Data = account.GetString(StateKey); result.Revision = account.GetLong(CacheAccounts.RevisionKey);
             return result;
         }
         private void RespondDebug(long sender, long actor, bool isAdmin, DebugResult result)
@@ -1016,7 +1014,7 @@ namespace ProvisioningCache
         {
             if (!owners.TryGetValue(owner, out ZDO listed)) return null;
             ZDO z = world.GetZDO(listed.m_uid);
-            return z != null && z.GetPrefab() == "pc_provisioning_cache".GetStableHashCode() &&
+            return z != null && z.GetPrefab() == Plugin.PrefabName.GetStableHashCode() &&
                 z.GetLong("creator") == owner && !z.GetBool("pc.mp.duplicate") ? z : null;
         }
         private void RemoteRequest(long sender, ZPackage p)
@@ -1036,7 +1034,7 @@ namespace ProvisioningCache
                     : listing && !admin ? "Server admin access required."
                     : !ready ? "Server is registering caches. Try again shortly." : "";
                 if (error.Length > 0) { RespondRemote(sender, nonce, admin, listing, null, null, error); return; }
-                var names = accounts.Records.ToDictionary(a => a.GetLong("pc.account.owner"), CacheOwner.Name);
+                var names = accounts.Records.ToDictionary(a => a.GetLong(CacheAccounts.OwnerKey), CacheOwner.Name);
                 if (listing)
                 {
                     string body = string.Join("\n", names.OrderBy(n => n.Value, StringComparer.OrdinalIgnoreCase)
@@ -1084,9 +1082,9 @@ namespace ProvisioningCache
         private void RespondRemote(long sender, long nonce, bool admin, bool listing, ZDO account, ZDO piece, string message)
         {
             ZPackage p = new ZPackage(); p.Write(nonce); p.Write(admin); p.Write(listing); p.Write(message);
-            p.Write(piece?.m_uid ?? ZDOID.None); p.Write(account?.GetLong("pc.account.owner") ?? 0L);
+            p.Write(piece?.m_uid ?? ZDOID.None); p.Write(account?.GetLong(CacheAccounts.OwnerKey) ?? 0L);
             p.Write(CacheOwner.Name(account)); p.Write(account?.GetString(StateKey) ?? "");
-            p.Write(account?.GetLong("pc.mp.revision") ?? 0L); p.Write(account?.GetInt("pc.mp.used") == 1);
+            p.Write(account?.GetLong(CacheAccounts.RevisionKey) ?? 0L); p.Write(account?.GetInt("pc.mp.used") == 1);
             registered.InvokeRoutedRPC(sender, RemoteReplyRpc, p);
         }
         private void RemoteReply(long sender, ZPackage p)

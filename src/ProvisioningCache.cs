@@ -165,7 +165,7 @@ namespace ProvisioningCache
             // clients never overwrite the owner name.
             if (player && view && view.IsValid() &&
                 view.GetZDO().GetLong("creator", 0L) == player.GetPlayerID())
-                view.GetZDO().Set("pc.account.ownerName", player.GetPlayerName());
+                view.GetZDO().Set(CacheOwner.NameKey, player.GetPlayerName());
         }
 
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
