@@ -580,8 +580,7 @@ internal sealed class CacheWindow
         {
             lockTooltip.m_text += State.Locked ? " Click to unlock." : " Click to lock.";
         }
-        var coins = Session.Coins;
-        wallet.text = coins.ToString("N0");
+        wallet.text = Session.Coins.ToString("N0");
         speed.text = State.Speed.ToString("0.##") + "×";
         // A small tolerance so rounding in the stored work still counts as full.
         var full = State.UsedWork >= State.Capacity - 0.0001;

@@ -1003,7 +1003,7 @@ namespace ProvisioningCache
             var playerZdoId = local ? Player.m_localPlayer.GetZDOID() : ZNet.instance.GetPeer(sender)?.m_characterID ?? ZDOID.None;
             playerZdo = world.GetZDO(playerZdoId);
             playerId = local ? Player.m_localPlayer.GetPlayerID() : playerZdo?.GetLong(ZDOVars.s_playerID) ?? 0;
-            isAdmin = self ? (bool)Player.m_localPlayer : ZNet.instance.IsAdmin(sender);
+            isAdmin = self ? Player.m_localPlayer : ZNet.instance.IsAdmin(sender);
             return playerId != 0;
         }
         /// <summary>
